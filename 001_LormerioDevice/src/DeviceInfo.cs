@@ -21,7 +21,7 @@ namespace Lormerio.Device
             // Hashtable.Add throws on a duplicate key, so every code must be unique. Keys are
             // case-sensitive, so "rA" and "RA" are distinct entries. Different codes may share one
             // name.
-            products.Add("Unitest", "2B");
+            products.Add("2B", "Unitest");
             products.Add("3Q", "UDS-10/Cobox 4.X");
             products.Add("3L", "UDS-10/Cobox 5.X");
             products.Add("3D", "UDS100/XPress DR");
@@ -137,6 +137,16 @@ namespace Lormerio.Device
             // does nothing
         }
 
+        /// <summary>
+        /// The address that broadcasts go to: LORMERIO_BROADCAST_ADDRESS where it is set,
+        /// otherwise IPAddress.Broadcast.
+        /// </summary>
+        internal static IPAddress BroadcastAddress()
+        {
+            string setting = Environment.GetEnvironmentVariable("LORMERIO_BROADCAST_ADDRESS");
+            return setting == null ? IPAddress.Broadcast : IPAddress.Parse(setting);
+        }
+
         public static DeviceInfoCollection FindDevices(int timeoutMilli, Products products)
         {
             return QueryDevices(null, timeoutMilli,products);
@@ -182,7 +192,7 @@ namespace Lormerio.Device
                     if (ipaddr != null)
                         broadcast = ipaddr;
                     else
-                        broadcast = IPAddress.Broadcast;
+                        broadcast = Search.BroadcastAddress();
 
                     if (broadcast == null)
                     {
@@ -533,7 +543,7 @@ namespace Lormerio.Device
 
                     IPAddress broadcast;
 
-                    broadcast = IPAddress.Broadcast;
+                    broadcast = Search.BroadcastAddress();
 
                     if (broadcast == null)
                     {
@@ -650,7 +660,7 @@ namespace Lormerio.Device
                     if (di.IpAddress != null)
                         broadcast = di.IpAddress;
                     else
-                        broadcast = IPAddress.Broadcast;
+                        broadcast = Search.BroadcastAddress();
 
                     if (broadcast == null)
                     {

@@ -527,6 +527,7 @@ namespace DetectorPP
 			listViewDevice.Items.Clear();
 			txtId.Text = "";
 			txtDeviceName.Text = "";
+			txtDeviceType.Text = "";
 			txtMac.Text = "";
 			txtIpAddr.Text = "";
 			txtSubnetMask.Text = "0.0.0.0";
