@@ -101,7 +101,7 @@ namespace DeviceStub
         /// </summary>
         void Answer(byte[] buf, int n, EndPoint from, Device to)
         {
-            foreach (Device d in to != null ? new List<Device> { to } : new List<Device>(devices))
+            foreach (Device d in to != null ? new List<Device> { to } : devices)
             {
                 if (d.Socket == null)
                     continue;
