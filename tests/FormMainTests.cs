@@ -160,6 +160,11 @@ namespace DetectorPP.Tests
             Click("btnSearch_Click");
             Click("brnNext_Click");
 
+            // A mistyped address is refused, and the program goes on.
+            Get<TextBox>("txtIpAddr").Text = "127.0.0.300";
+            Click("btnSave_Click");
+            Assert.Equal("Failed to sent a request.", Text("txtStatus"));
+
             Get<TextBox>("txtIpAddr").Text = "127.0.0.9";
             Get<TextBox>("txtSubnetMask").Text = "255.255.255.0";
             Get<TextBox>("txtDefaultGateway").Text = "127.0.0.10";

@@ -319,10 +319,9 @@ namespace Lormerio.Device
                 }
                 finally
                 {
+                    s.Close();
                     m_QueryDevicesMutex.ReleaseMutex();
                 }
-
-                s.Close();
             }
             return retval;
         }
@@ -622,10 +621,9 @@ namespace Lormerio.Device
                 }
                 finally
                 {
+                    s.Close();
                     m_QueryDevicesMutex.ReleaseMutex();
                 }
-
-                s.Close();
             }
 
             return bytesSent;
@@ -782,10 +780,9 @@ namespace Lormerio.Device
                 }
                 finally
                 {
+                    s.Close();
                     m_QueryDevicesMutex.ReleaseMutex();
                 }
-
-                s.Close();
             }
             return bytesSent;
         }

@@ -648,10 +648,18 @@ namespace DetectorPP
 			status("Saving...");
 			DeviceInfo devInfo = deviceList[selectedDeviceIndex];
 			// The edited text is written into the DeviceInfo before SetConfig, which sends what
-			// that object holds.
-			devInfo.IpAddressString = txtIpAddr.Text;
-			devInfo.SubnetMaskString = txtSubnetMask.Text;
-			devInfo.DefaultGatewayString = txtDefaultGateway.Text;
+			// that object holds. Text that is not an address is not sent.
+			try
+			{
+				devInfo.IpAddressString = txtIpAddr.Text;
+				devInfo.SubnetMaskString = txtSubnetMask.Text;
+				devInfo.DefaultGatewayString = txtDefaultGateway.Text;
+			}
+			catch(FormatException)
+			{
+				status("Failed to sent a request.");
+				return;
+			}
 			int ret = Network.SetConfig(devInfo);
 			
 			if(ret > 0)
