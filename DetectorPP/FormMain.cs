@@ -19,7 +19,7 @@ namespace DetectorPP
 		private Products products;
 		private Button btnSearch;
 		private Button btnPrev;
-		private Button brnNext;
+		private Button btnNext;
 		private Button btnClear;
 		private TextBox txtStatus;
 		private NumericUpDown nudTimeout;
@@ -91,7 +91,7 @@ namespace DetectorPP
 			mainMenu1 = new System.Windows.Forms.MainMenu();
 			btnSearch = new System.Windows.Forms.Button();
 			btnPrev = new System.Windows.Forms.Button();
-			brnNext = new System.Windows.Forms.Button();
+			btnNext = new System.Windows.Forms.Button();
 			btnClear = new System.Windows.Forms.Button();
 			txtStatus = new System.Windows.Forms.TextBox();
 			labelTimeout = new System.Windows.Forms.Label();
@@ -136,12 +136,12 @@ namespace DetectorPP
 			this.btnPrev.Text = "<<";
 			this.btnPrev.Click += new System.EventHandler(this.btnPrev_Click);
 			// 
-			// brnNext
+			// btnNext
 			// 
-			this.brnNext.Location = new System.Drawing.Point(78, 3);
-			this.brnNext.Size = new System.Drawing.Size(33, 20);
-			this.brnNext.Text = ">>";
-			this.brnNext.Click += new System.EventHandler(this.brnNext_Click);
+			this.btnNext.Location = new System.Drawing.Point(78, 3);
+			this.btnNext.Size = new System.Drawing.Size(33, 20);
+			this.btnNext.Text = ">>";
+			this.btnNext.Click += new System.EventHandler(this.btnNext_Click);
 			// 
 			// btnClear
 			// 
@@ -238,7 +238,7 @@ namespace DetectorPP
 			this.tabDetails.Controls.Add(this.btnBot);
 			this.tabDetails.Controls.Add(this.btnTop);
 			this.tabDetails.Controls.Add(this.txtOf);
-			this.tabDetails.Controls.Add(this.brnNext);
+			this.tabDetails.Controls.Add(this.btnNext);
 			this.tabDetails.Controls.Add(this.btnPrev);
 			this.tabDetails.Controls.Add(this.labelDefaultGateway);
 			this.tabDetails.Controls.Add(this.labelSubnetMask);
@@ -406,16 +406,14 @@ namespace DetectorPP
 		/// <summary>
 		/// Search device.
 		/// </summary>
-		/// <param name="timeoutSeconds"></param>
-		private void FindDevices(int timeoutSeconds)
+		/// <param name="timeoutMilli"></param>
+		private void FindDevices(int timeoutMilli)
 		{				
 			status("Searching...");
 			// This nulls deviceList before the search, so if the search throws, the list stays
 			// null and navigation does nothing.
 			clearDeviceInfo();
-			// The value passed here is the spinner's millisecond value, whatever the parameter
-			// name says.
-			deviceList = Search.FindDevices(timeoutSeconds, products);
+			deviceList = Search.FindDevices(timeoutMilli, products);
 			status(deviceList.Count.ToString()+" devices found");
 			// Reset before the list is rebuilt, because selecting row 0 below raises
 			// SelectedIndexChanged, which also writes 0 here.
@@ -558,7 +556,7 @@ namespace DetectorPP
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="e"></param>
-		private void brnNext_Click(object sender, System.EventArgs e)
+		private void btnNext_Click(object sender, System.EventArgs e)
 		{
 			// Upper bound is Count-1. Before any search the list is null and Next does nothing.
 			if(deviceList != null && (selectedDeviceIndex+1) < deviceList.Count)

@@ -48,7 +48,7 @@ namespace DetectorPP.Tests
             Assert.Equal("Device Search", form.Text);
             Assert.Equal("Ready", Text("txtStatus"));
 
-            Click("brnNext_Click");
+            Click("btnNext_Click");
             Click("btnBot_Click");
             Click("btnTop_Click");
             Click("btnSave_Click");
@@ -127,7 +127,7 @@ namespace DetectorPP.Tests
         {
             Click("btnSearch_Click");
             Click("btnBot_Click");
-            Click("brnNext_Click");
+            Click("btnNext_Click");
             Click("btnSave_Click");
 
             Assert.Equal("0 devices found", Text("txtStatus"));
@@ -141,11 +141,11 @@ namespace DetectorPP.Tests
             Start(First, Second, Third);
             Click("btnSearch_Click");
 
-            Click("brnNext_Click");
+            Click("btnNext_Click");
             Assert.Equal("2 of 3 127.0.0.3 255.255.0.0 127.0.0.254", Shown());
             Click("btnBot_Click");
             Assert.Equal("3 of 3 127.0.0.4 255.255.255.0 127.0.0.4", Shown());
-            Click("brnNext_Click");
+            Click("btnNext_Click");
             Assert.Equal("3 of 3 127.0.0.4 255.255.255.0 127.0.0.4", Shown());
             Click("btnPrev_Click");
             Assert.Equal("2 of 3 127.0.0.3 255.255.0.0 127.0.0.254", Shown());
@@ -158,7 +158,7 @@ namespace DetectorPP.Tests
         {
             Start(First, Second);
             Click("btnSearch_Click");
-            Click("brnNext_Click");
+            Click("btnNext_Click");
 
             // A mistyped address is refused, and the program goes on.
             Get<TextBox>("txtIpAddr").Text = "127.0.0.300";
@@ -206,7 +206,7 @@ namespace DetectorPP.Tests
             devices.Dispose();
             devices = null;
 
-            Click("brnNext_Click");
+            Click("btnNext_Click");
 
             Assert.Equal("2 of 2 127.0.0.3 0.0.0.0 0.0.0.0", Shown());
             Assert.Equal(new[] { true, true, true }, Locked());
