@@ -210,7 +210,7 @@ namespace Lormerio.Device
 
                     try
                     {
-                        baVersionBuffer[3] = 0xF6;	// QueryConfig
+                        baVersionBuffer[3] = (byte)EvletixCommand.QueryConfig;
 
                         // Send request to containing subnet broadcast address,
                         // where "containing subnet" is the assumed
@@ -242,7 +242,7 @@ namespace Lormerio.Device
                                 // Identify packets coming from any IP address and port number
                                 IPEndPoint local = new IPEndPoint(IPAddress.Any, 0);
 
-                                EndPoint endp = (EndPoint)local;
+                                EndPoint endp = local;
 
                                 // Receive data.
                                 int bytesRead = s.ReceiveFrom(baBuf, ref endp);
@@ -308,7 +308,7 @@ namespace Lormerio.Device
                 catch (SocketException sex)
                 {
                     // Ignore
-                    if (sex.ErrorCode != 10054)
+                    if (sex.SocketErrorCode != SocketError.ConnectionReset)
                     {
                         throw sex;
                     }
@@ -493,10 +493,10 @@ namespace Lormerio.Device
         //-------------------------------------
         private static void setCommand(byte[] buffer, byte command)
         {
-            buffer[0] = (byte)0x00;
-            buffer[1] = (byte)0x00;
-            buffer[2] = (byte)0x00;
-            buffer[3] = (byte)command;
+            buffer[0] = 0x00;
+            buffer[1] = 0x00;
+            buffer[2] = 0x00;
+            buffer[3] = command;
         }
 
         //-------------------------------------
@@ -505,9 +505,9 @@ namespace Lormerio.Device
         private static void setCode(byte[] buffer)
         {
             buffer[NetworkRecordHeaderLength - 4] =
-                (byte)(1 << 7); // 0x80
+                1 << 7; // 0x80
             buffer[NetworkRecordHeaderLength - 3] =
-                (byte)1;
+                1;
         }
 
         //-------------------------------------
@@ -515,9 +515,9 @@ namespace Lormerio.Device
         //-------------------------------------
         private static void setRecordLength(byte[] buffer)
         {
-            buffer[NetworkRecordHeaderLength - 2] = (byte)0;
+            buffer[NetworkRecordHeaderLength - 2] = 0;
             buffer[NetworkRecordHeaderLength - 1] =
-                (byte)NetworkRecordBodyLength;
+                NetworkRecordBodyLength;
         }
 
         //-------------------------------------
@@ -610,7 +610,7 @@ namespace Lormerio.Device
                 catch (SocketException sex)
                 {
                     // Ignore
-                    if (sex.ErrorCode != 10054)
+                    if (sex.SocketErrorCode != SocketError.ConnectionReset)
                     {
                         throw sex;
                     }
@@ -717,15 +717,13 @@ namespace Lormerio.Device
                                 // Identify packets coming from any IP address and port number
                                 IPEndPoint local = new IPEndPoint(IPAddress.Any, 0);
 
-                                EndPoint endp = (EndPoint)local;
+                                EndPoint endp = local;
 
                                 // Receive data.
                                 bytesSent = s.ReceiveFrom(baBuf, ref endp);
 
                                 if (bytesSent >= 4)
                                 {
-                                    IPAddress internalIp = ((IPEndPoint)endp).Address;
-
                                     switch (baBuf[3])
                                     {
                                         case (byte)EvletixCommand.AnswerNetwork:
@@ -769,7 +767,7 @@ namespace Lormerio.Device
                 catch (SocketException sex)
                 {
                     // Ignore
-                    if (sex.ErrorCode != 10054)
+                    if (sex.SocketErrorCode != SocketError.ConnectionReset)
                     {
                         throw sex;
                     }
