@@ -412,7 +412,7 @@ namespace Lormerio.Device
     #region Network
     public class Network
     {
-        private static Mutex m_QueryDevicesMutex = new Mutex();
+        private static Mutex m_ConfigMutex = new Mutex();
 
         /// <summary>
         /// Record layout: bytes 0-7 are the header, bytes 8-21 the body (8 + 14 = 22). The body
@@ -527,7 +527,7 @@ namespace Lormerio.Device
         {
             int bytesSent = 0;
 
-            if (m_QueryDevicesMutex.WaitOne())
+            if (m_ConfigMutex.WaitOne())
             {
                 // Create the Socket for sending data
                 Socket s = new Socket(AddressFamily.InterNetwork,
@@ -622,7 +622,7 @@ namespace Lormerio.Device
                 finally
                 {
                     s.Close();
-                    m_QueryDevicesMutex.ReleaseMutex();
+                    m_ConfigMutex.ReleaseMutex();
                 }
             }
 
@@ -637,7 +637,7 @@ namespace Lormerio.Device
         {
             int bytesSent = 0;
 
-            if (m_QueryDevicesMutex.WaitOne())
+            if (m_ConfigMutex.WaitOne())
             {
                 // Calculate timeout for select()
                 int localTimeout = timeoutMilli * 1000;
@@ -779,7 +779,7 @@ namespace Lormerio.Device
                 finally
                 {
                     s.Close();
-                    m_QueryDevicesMutex.ReleaseMutex();
+                    m_ConfigMutex.ReleaseMutex();
                 }
             }
             return bytesSent;
